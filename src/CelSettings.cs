@@ -12,6 +12,11 @@ using UnityEngine;
 namespace ValheimCelShading
 {
     /// <summary>
+    /// Look presets, in the order of the Preset description.
+    /// </summary>
+    internal enum CelPreset { Anime, Painterly, CelClassic, Custom }
+
+    /// <summary>
     /// All entries are readonly fields assigned only in the constructor, so the set of keys is
     /// fixed for the lifetime of the object. Only their values change afterwards.
     /// </summary>

@@ -19,6 +19,11 @@ using UnityEngine;
 namespace ValheimCelShading;
 
 /// <summary>
+/// Performance modes, in the order of the Mode description.
+/// </summary>
+internal enum PerfPreset { Off, MaxFPS, Ultra, Auto, Custom }
+
+/// <summary>
 /// One set of quality knobs; the field defaults describe full quality, and each static preset
 /// overrides only the fields it names.
 /// </summary>
