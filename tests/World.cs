@@ -42,7 +42,7 @@ internal sealed class World
 
     public static CelSettings S => Plugin.Settings;
     public string ConfigFile => Path.Combine(Paths.ConfigPath, Plugin.Id + ".cfg");
-    public string Log => File.ReadAllText(Path.Combine(Root, "LogOutput.log"));
+    public string Log => File.Exists(Path.Combine(Root, "LogOutput.log")) ? File.ReadAllText(Path.Combine(Root, "LogOutput.log")) : "";
 
     public World Start()
     {
