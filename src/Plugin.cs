@@ -43,11 +43,11 @@ internal sealed class Plugin : BaseUnityPlugin
 
     private static ManualLogSource _log;
     private Shader _toonShader;
+    private bool _toonSet;
     /// <summary>
     /// What held the deferred lighting shader before the toon one took it, put back when toon
     /// lighting goes off.
     /// </summary>
-    private bool _toonSet;
     private Shader _prevShader;
     private BuiltinShaderMode _prevMode;
     private bool _yieldLogged;
