@@ -103,8 +103,7 @@ public class PluginTests
     [Fact]
     public void WithoutTheBundleThePluginStartsAndTheImageIsUntouched()
     {
-        string bundle = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "valcelshaders");
-        File.Move(bundle, bundle + ".away");
+        File.Move(World.Bundle, World.Bundle + ".away");
         try
         {
             var w = new World().Start();
@@ -115,7 +114,7 @@ public class PluginTests
         }
         finally
         {
-            File.Move(bundle + ".away", bundle);
+            File.Move(World.Bundle + ".away", World.Bundle);
         }
     }
 
@@ -137,8 +136,7 @@ public class PluginTests
     public void AnotherModsLightingShaderIsTakenOverOnlyWhenOverrideIsOn(bool overrideOther)
     {
         var w = new World($"[2 - Iluminacao Toon]\nOverrideOtherLighting = {overrideOther}");
-        string bundle = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "valcelshaders");
-        var other = AssetBundle.LoadFromFile(bundle).LoadAsset<Shader>("OtherLighting");
+        var other = AssetBundle.LoadFromFile(World.Bundle).LoadAsset<Shader>("OtherLighting");
         GraphicsSettings.SetCustomShader(Deferred, other);
         GraphicsSettings.SetShaderMode(Deferred, BuiltinShaderMode.UseCustom);
         w.Start();

@@ -41,6 +41,7 @@ internal sealed class World
     }
 
     public static CelSettings S => Plugin.Settings;
+    public static string Bundle => Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "valcelshaders");
     public string ConfigFile => Path.Combine(Paths.ConfigPath, Plugin.Id + ".cfg");
     public string Log => File.Exists(Path.Combine(Root, "LogOutput.log")) ? File.ReadAllText(Path.Combine(Root, "LogOutput.log")) : "";
 
