@@ -21,7 +21,7 @@ if (args.Length == 0)
     return 1;
 }
 var numbers = args.Skip(1).Where(a => float.TryParse(a, NumberStyles.Float, CultureInfo.InvariantCulture, out _)).ToList();
-var shortcuts = args.Skip(1).Except(numbers).Select(a => a.Split('+').Select(Enum.Parse<KeyCode>).ToArray()).ToList();
+var shortcuts = args.Skip(1).Where(a => !numbers.Contains(a)).Select(a => a.Split('+').Select(Enum.Parse<KeyCode>).ToArray()).ToList();
 float seconds = numbers.Count > 0 ? float.Parse(numbers[0], CultureInfo.InvariantCulture) : shortcuts.Count + 2f;
 
 // The loader: root folder, then every plug-in class of the plug-in's assembly on one object.
