@@ -346,7 +346,7 @@ internal static class Benchmark
 
     /// <summary>
     /// Everything the run changes is captured before the loop and restored after it, whether the
-    /// run finished or was cancelled.
+    /// run finished, was cancelled, lost its player or threw.
     /// </summary>
     private static IEnumerator Run(bool tour)
     {
@@ -384,6 +384,8 @@ internal static class Benchmark
 
         // God and ghost mode stay on for the whole run; time is pinned at 0.5 and weather forced
         // so every place is measured in the same conditions.
+        try
+        {
         player.SetGodMode(true);
         player.SetGhostMode(true);
         if (env != null) { env.m_debugTimeOfDay = true; env.m_debugTime = 0.5f; env.SetForceEnvironment(s.BenchWeather.Value); }
@@ -398,7 +400,7 @@ internal static class Benchmark
 
         foreach (var place in places)
         {
-            if (_cancel) break;
+            if (_cancel || player == null) break;
 
             if (tour)
             {
@@ -470,8 +472,10 @@ internal static class Benchmark
             // HUD visibility is put back after each place, so it is shown again while travelling.
             if (hud != null) hud.m_userHidden = origHudHidden;
         }
-
-        // Restore settings and player
+        }
+        finally
+        {
+        // Restore settings and player, also when the player left or the run threw
         s.Perf.Value = origPerf;
         // Preset values are written back only for Custom, from the snapshot taken before any mode
         // ran.
@@ -486,12 +490,13 @@ internal static class Benchmark
         }
         if (env != null) { env.m_debugTimeOfDay = origDebugTod; env.m_debugTime = origDebugTime; env.SetForceEnvironment(origForceEnv ?? ""); }
         if (hud != null) hud.m_userHidden = origHudHidden;
+        Running = false;
+        }
 
         // The report is written even after a cancel, with whatever results were collected.
         WriteReport(folder, results, tour, _cancel);
         Plugin.Message(_cancel ? "Benchmark cancelado (resultados parciais salvos)." : "Benchmark concluido!");
         Plugin.Log($"Benchmark {(_cancel ? "cancelado" : "concluido")}: {results.Count} medicoes. Relatorio: {System.IO.Path.Combine(folder, "resultados.md")}");
-        Running = false;
     }
 
     /// <summary>

@@ -364,6 +364,8 @@ internal static class PerformanceMode
     {
         if (_cullCam != null && _origCull != null)
             _cullCam.layerCullDistances = _origCull;
+        // Unbound, so the distances are written back once and saved afresh on the next bind.
+        _cullCam = null;
     }
 
     /// Respawns the grass near the camera so the changes apply right away.

@@ -78,7 +78,11 @@ namespace UnityEngine
         private static void Step(Coroutine c)
         {
             if (Time.realtimeSinceStartup < c.Until) return;
-            if (c.Owner == null || !c.Routine.MoveNext())
+            bool more;
+            // As in the engine, a routine that throws is logged and stopped; the frame goes on.
+            try { more = c.Owner != null && c.Routine.MoveNext(); }
+            catch (Exception e) { Console.Error.WriteLine(e); more = false; }
+            if (!more)
             {
                 Coroutines.Remove(c);
                 return;
@@ -211,7 +215,8 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
-        public Transform transform => gameObject.transform;
+        /// <summary>Throws once the component is destroyed, as the engine does.</summary>
+        public Transform transform => this == null ? throw new InvalidOperationException(GetType().Name + " has been destroyed") : gameObject.transform;
         public string tag => gameObject.tag;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();

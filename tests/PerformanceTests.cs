@@ -181,6 +181,16 @@ public class PerformanceTests
         Assert.Contains("nenhum ponto de Ashlands", w.Log);
         Assert.Contains("nenhum ponto de Extremo Norte", w.Log);
         Assert.Equal(start, Player.m_localPlayer.transform.position);
+
+        // Leaving the world mid-tour still puts the settings back and frees the benchmark.
+        w = new World(World.PerfOff).Start();
+        w.Press(KeyCode.LeftControl, KeyCode.F10);
+        w.Frames(3f, 0.25f);
+        UnityEngine.Object.Destroy(Player.m_localPlayer.gameObject);
+        w.Frames(60f, 0.25f);
+        Assert.False(Benchmark.Running);
+        Assert.True(World.S.Enabled.Value);
+        Assert.Equal(PerfPreset.Off, World.S.Perf.Value);
     }
 
     private static void SetLevel(float level) => typeof(AutoController).GetProperty("Level").SetValue(null, level);
