@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using Debug = UnityEngine.Debug;
 
 namespace ValheimCelShading;
 
@@ -85,7 +84,7 @@ internal sealed class CelCamera : MonoBehaviour
             return;
         }
 
-        long mt = Stopwatch.GetTimestamp();
+        long timer = Stopwatch.GetTimestamp();
         if (MaskWanted)
         {
             if (Time.unscaledTime >= _nextWaterScan)
@@ -113,7 +112,7 @@ internal sealed class CelCamera : MonoBehaviour
         // always 1.
         Shader.SetGlobalFloat(ProtectWaterId, _maskCb != null && _water.Count > 0 ? 1f : 0f);
         Shader.SetGlobalFloat(ProtectSkyId, 1f);
-        ModProfiler.Add(Stopwatch.GetTimestamp() - mt);
+        ModProfiler.Add(Stopwatch.GetTimestamp() - timer);
     }
 
     private void ScanWater()

@@ -479,8 +479,6 @@ namespace UnityEngine
     }
 
     /// <summary>Named for the alias in the plug-in's files; nothing in it is called.</summary>
-    public static class Debug { }
-
     public static class Mathf
     {
         public static float Min(float a, float b) => Math.Min(a, b);
