@@ -12,8 +12,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace ValheimCelShading;
@@ -376,7 +374,7 @@ internal static class Benchmark
             DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss"));
         System.IO.Directory.CreateDirectory(folder);
 
-        var results = new System.Collections.Generic.List<Result>();
+        var results = new List<Result>();
         float warmup = s.BenchWarmup.Value, measure = s.BenchSeconds.Value;
 
         Plugin.Log($"Benchmark iniciado ({(tour ? "tour pelos biomas" : "lugar atual")}). Resultados em {folder}");
@@ -390,7 +388,7 @@ internal static class Benchmark
         player.SetGhostMode(true);
         if (env != null) { env.m_debugTimeOfDay = true; env.m_debugTime = 0.5f; env.SetForceEnvironment(s.BenchWeather.Value); }
 
-        var places = new System.Collections.Generic.List<KeyValuePair<string, Vector3?>>();
+        var places = new List<KeyValuePair<string, Vector3?>>();
         // A biome with no suitable spot still gets an entry, with a null position, and is later
         // skipped with a log line.
         if (tour)
@@ -427,7 +425,7 @@ internal static class Benchmark
                 // any frames count.
                 yield return new WaitForSecondsRealtime(mode == Mode.Auto ? Mathf.Max(warmup, 20f) : warmup);
 
-                var frames = new System.Collections.Generic.List<float>(1024);
+                var frames = new List<float>(1024);
                 // Profiler counters are cleared here so their average and peak cover only this
                 // measurement window.
                 ModProfiler.Reset();
@@ -456,12 +454,12 @@ internal static class Benchmark
                 // are the 10 longest frame times, which are averaged and then inverted into the 1%
                 // low FPS. At least one frame is always used.
                 int worst = Mathf.Max(1, frames.Count / 100);
-                float low1Sum = frames.Skip(frames.Count - worst).Average();
+                float worstAvg = frames.Skip(frames.Count - worst).Average();
                 var r = new Result
                 {
                     Place = place.Key, Mode = mode,
                     Avg = frames.Count / frames.Sum(),   // harmonic mean of frame times
-                    Low1 = 1f / low1Sum,
+                    Low1 = 1f / worstAvg,
                     ModMs = ModProfiler.AverageMs, ModPeakMs = ModProfiler.PeakMs,
                 };
                 results.Add(r);
@@ -547,7 +545,7 @@ internal static class Benchmark
     private static bool IsGood(WorldGenerator wg, Heightmap.Biome biome, float x, float z)
     {
         var offsets = new[] { (0f, 0f), (60f, 0f), (-60f, 0f), (0f, 60f), (0f, -60f) };
-        for (int i = 0; i < 5; i++)
+        for (int i = 0; i < offsets.Length; i++)
         {
             float px = x + offsets[i].Item1, pz = z + offsets[i].Item2;
             if (wg.GetBiome(new Vector3(px, 0f, pz)) != biome) return false;
@@ -571,7 +569,7 @@ internal static class Benchmark
     /// Both tables group results by place in first-seen order and fill one column per mode, writing
     /// a dash where a mode has no result.
     /// </summary>
-    private static void WriteReport(string folder, System.Collections.Generic.List<Result> results, bool tour, bool cancelled)
+    private static void WriteReport(string folder, List<Result> results, bool tour, bool cancelled)
     {
         var sb = new System.Text.StringBuilder();
         sb.AppendLine("# Benchmark Valheim Cel Shading 1.3.0");
@@ -586,7 +584,7 @@ internal static class Benchmark
         foreach (var group in results.GroupBy(r => r.Place))
         {
             var van = group.FirstOrDefault(r => r.Mode == Mode.Vanilla);
-            var cols = new System.Collections.Generic.List<string>();
+            var cols = new List<string>();
             foreach (Mode m in Enum.GetValues(typeof(Mode)))
             {
                 var r = group.FirstOrDefault(x => x.Mode == m);
@@ -608,7 +606,7 @@ internal static class Benchmark
         sb.AppendLine("|---|---|---|---|---|");
         foreach (var group in results.GroupBy(r => r.Place))
         {
-            var cols = new System.Collections.Generic.List<string>();
+            var cols = new List<string>();
             foreach (Mode m in Enum.GetValues(typeof(Mode)))
             {
                 var r = group.FirstOrDefault(x => x.Mode == m);
