@@ -103,23 +103,18 @@ internal static class PerformanceMode
         if (s.Perf.Value == PerfPreset.Auto)
             AutoController.Evaluate(s.AutoTargetFps.Value);
 
-        // These are caps: they only hold when below the game's value. Each cap is
-        // resolved first, because Mathf.Min(float, enum) would pick the wrong overload.
+        // These are caps: they only hold when below the game's value.
         var p = Current;
-        var shadowCap = p.ShadowDistance;
-        var cascades = p.Cascades;
-        var res = p.ShadowRes;
-        var lod = p.Lod;
 
         // For example, a game value of 150 m with a cap of 60 gives 60, while a game value of 40
         // stays 40.
-        ShadowDistance.Apply(b => Mathf.Min(b, shadowCap));
-        ShadowCascades.Apply(b => Mathf.Min(b, cascades));
+        ShadowDistance.Apply(b => Mathf.Min(b, p.ShadowDistance));
+        ShadowCascades.Apply(b => Mathf.Min(b, p.Cascades));
         // The enums are compared as ints, so the lower resolution wins; for example, VeryHigh
         // against a Medium preset gives Medium.
-        ShadowRes.Apply(b => (ShadowResolution)Mathf.Min((int)b, (int)res));
+        ShadowRes.Apply(b => (ShadowResolution)Mathf.Min((int)b, (int)p.ShadowRes));
         // Scaled by the preset's factor (below 1 switches to lower LODs earlier)
-        LodBias.Apply(b => b * lod);
+        LodBias.Apply(b => b * p.Lod);
 
         // Set regardless of the game's value; the original returns with the rest in RestoreAll.
         ShadowProj.Apply(_ => ShadowProjection.StableFit);
@@ -141,7 +136,7 @@ internal static class PerformanceMode
         // resolution; explicit per-light values are capped the same way.
         if (_light != null)
             _lightRes?.Apply(b => b == LightShadowResolution.FromQualitySettings
-                ? b : (LightShadowResolution)Mathf.Min((int)b, (int)res));
+                ? b : (LightShadowResolution)Mathf.Min((int)b, (int)p.ShadowRes));
 
         // Grass and other clutter: by distance and amount
         var clutter = ClutterSystem.instance;
@@ -159,12 +154,10 @@ internal static class PerformanceMode
         }
         if (_clutter != null)
         {
-            var gd = p.GrassDistance;
-            var ga = p.GrassDensity;
             // Both factors scale the saved base values; for example, a base distance of 80 with
             // GrassDistance 0.5 gives 40.
-            bool changed = _grassDistance.Apply(b => b * gd);
-            changed |= _grassAmount.Apply(b => b * ga);
+            bool changed = _grassDistance.Apply(b => b * p.GrassDistance);
+            changed |= _grassAmount.Apply(b => b * p.GrassDensity);
             // Grass already spawned would linger far away until the player passes by again
             if (changed) ResetGrassAround(_clutter);
         }
