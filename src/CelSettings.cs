@@ -23,8 +23,8 @@ namespace ValheimCelShading
     internal sealed class CelSettings
     {
         /// <summary>
-        /// Number that ApplyPreset stores in PresetDataVersion. It equals the literal 6 written
-        /// there, so the two must be changed together.
+        /// Number that ApplyPreset stores in PresetDataVersion; raising it makes Awake reapply the
+        /// preset to older files.
         /// </summary>
         public const int CurrentPresetData = 6;
         /// <summary>
@@ -342,7 +342,7 @@ namespace ValheimCelShading
                 }
                 // Written inside the batch, so it reaches disk in the same save as the preset
                 // values.
-                PresetDataVersion.Value = 6;
+                PresetDataVersion.Value = CurrentPresetData;
             }
             finally
             {
