@@ -478,7 +478,6 @@ namespace UnityEngine
         internal static void EndFrame() => Down.Clear();
     }
 
-    /// <summary>Named for the alias in the plug-in's files; nothing in it is called.</summary>
     public static class Mathf
     {
         public static float Min(float a, float b) => Math.Min(a, b);
